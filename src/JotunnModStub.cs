@@ -24,7 +24,7 @@ namespace JotunnModStub
 {
     [BepInPlugin("com.user.skillbooks", "SkillBooks", "8.2.0")]
     [BepInDependency(Jotunn.Main.ModGuid)]
-    internal class JotunnModStub : BaseUnityPlugin
+    internal partial class JotunnModStub : BaseUnityPlugin
     {
         /// <summary>
         /// Appears in the load log only; keep it equal to the version in the BepInPlugin attribute.
@@ -269,6 +269,7 @@ namespace JotunnModStub
         private void CreateItemsAndRecipes()
         {
             RegisterNjordMedallion();
+            RegisterBigGoldCoin();
             RegisterDepthAmulet();
             RegisterSunkenChestAndKey();
             RegisterBook("SkillBook_Haldor", "$item_skillbook_haldor", "$item_skillbook_haldor_desc", new RequirementConfig[]
