@@ -32,5 +32,16 @@ namespace SkillBooks.Tests
 
         protected int Count(string prefab) => S.Player.GetInventory().CountItems(
             Jotunn.Managers.PrefabManager.Instance.GetPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+
+        /// <summary>A seed whose first Random.value falls in (low, high].</summary>
+        protected static int SeedRollingBetween(float low, float high)
+        {
+            for (int seed = 0; ; seed++)
+            {
+                UnityEngine.Random.InitState(seed);
+                float roll = UnityEngine.Random.value;
+                if (roll > low && roll <= high) return seed;
+            }
+        }
     }
 }
