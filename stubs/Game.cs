@@ -133,7 +133,6 @@ public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
@@ -175,18 +174,15 @@ public class EffectList
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
-    private readonly string m_name;
     private readonly int m_width;
     private readonly int m_height;
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -547,8 +543,6 @@ public class InventoryGui : MonoBehaviour
         go.transform.SetParent((parent ?? gameObject).transform, false);
         return go;
     }
-
-    public bool IsVisible() => m_visible;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)

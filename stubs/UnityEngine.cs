@@ -37,13 +37,9 @@ namespace UnityEngine
 
         public static void DestroyImmediate(Object obj)
         {
-            if (obj is Component c && !(c is Transform)) c.gameObject.m_components.Remove(c);
-            if (obj is GameObject go)
-            {
-                go.transform.SetParent(null, false);
-                go.m_destroyed = true;
-            }
-            if (obj is Component comp) comp.m_destroyed = true;
+            if (obj is GameObject go) go.transform.SetParent(null, false);
+            else if (obj is Component c && !(c is Transform)) c.gameObject.m_components.Remove(c);
+            obj.m_destroyed = true;
         }
 
         internal bool m_destroyed;
@@ -160,8 +156,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public Transform Find(string n) => m_children.Find(c => c.name == n);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -202,7 +196,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal static readonly List<MonoBehaviour> s_live = new List<MonoBehaviour>();
-        internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
+        internal List<Coroutine> m_coroutines = new List<Coroutine>();
 
         internal static void Begin(MonoBehaviour mb)
         {
@@ -230,7 +224,7 @@ namespace UnityEngine
         internal override Component CloneInto(GameObject owner)
         {
             var c = (MonoBehaviour)base.CloneInto(owner);
-            typeof(MonoBehaviour).GetField(nameof(m_coroutines), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, new List<Coroutine>());
+            c.m_coroutines = new List<Coroutine>();
             return c;
         }
     }
@@ -247,7 +241,6 @@ namespace UnityEngine
             for (int i = 0; i < frames; i++)
             {
                 Now += FrameTime;
-                Time.time = (float)Now;
                 MonoBehaviour.s_live.RemoveAll(mb => mb.m_destroyed || mb.gameObject.m_destroyed);
                 foreach (MonoBehaviour mb in MonoBehaviour.s_live.ToArray())
                 {
@@ -257,11 +250,6 @@ namespace UnityEngine
                 }
             }
         }
-    }
-
-    public static class Time
-    {
-        public static float time;
     }
 
     public class ScriptableObject : Object
@@ -309,9 +297,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public class Mesh : Object
@@ -426,7 +412,6 @@ namespace UnityEngine
         public Color color { get => m_colors.TryGetValue("_Color", out Color c) ? c : Color.white; set => m_colors["_Color"] = value; }
         public bool HasProperty(string name) => shader != null && Array.IndexOf(shader.m_properties, name) >= 0;
         public void SetColor(string name, Color value) => m_colors[name] = value;
-        public Color GetColor(string name) => m_colors.TryGetValue(name, out Color c) ? c : default(Color);
     }
 
     public class Renderer : Component
