@@ -5,7 +5,6 @@
  * what the game would show. Type "help" for the commands.
  */
 using System;
-using System.IO;
 
 namespace SkillBooksHost
 {
