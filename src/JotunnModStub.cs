@@ -1556,17 +1556,17 @@ namespace JotunnModStub
         }
 
         /// <summary>
-        /// Harmony binds character by name to the patched method's parameter. On each fish pickup
-        /// by the local player, it rolls GetChestDropChance and, on success, gives or drops one
+        /// Harmony binds character by name to the patched method's parameter. On each successful fish
+        /// pickup by the local player, it rolls GetChestDropChance and, on success, gives or drops one
         /// chest and schedules the catch notice.
         /// </summary>
         [HarmonyPatch(typeof(Fish), "Pickup")]
         public static class Fish_Pickup_Patch
         {
-            public static void Postfix(Humanoid character)
+            public static void Postfix(bool __result, Humanoid character)
             {
                 Player p = character as Player;
-                if (p != null && p == Player.m_localPlayer)
+                if (__result && p != null && p == Player.m_localPlayer)
                 {
                     if (UnityEngine.Random.value <= GetChestDropChance(p))
                     {

@@ -111,6 +111,14 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
+        public void APickupThatFailsDoesNotRoll()
+        {
+            Do("give Fish1 32");
+            Random.InitState(SeedRollingBetween(0f, 0.03f));
+            Assert.DoesNotContain("Sunken Chest", Do("pickup", "wait 1.5"));
+        }
+
+        [Fact]
         public void OnlyTheLocalPlayerRolls()
         {
             Player other = new GameObject("OtherPlayer").AddComponent<Player>();
