@@ -42,6 +42,11 @@ namespace JotunnModStub
         /// reading a book also blocks unlocking a chest, and the other way round.
         /// </summary>
         private static bool _isBusy = false;
+        /// <summary>
+        /// Set in Awake. ReadBookRoutine and UnlockChestRoutine run on the plug-in, which outlives
+        /// the player, so a player destroyed during the wait cannot leave _isBusy set.
+        /// </summary>
+        private static JotunnModStub _instance;
 
         /// <summary>
         /// The three 8-skill book lists concatenated in order, 24 entries in total; the Universal
@@ -118,6 +123,7 @@ namespace JotunnModStub
         /// </summary>
         private void Awake()
         {
+            _instance = this;
             RegisterLocalizations();
             PrefabManager.OnVanillaPrefabsAvailable += CreateItemsAndRecipes;
 
@@ -1102,9 +1108,9 @@ namespace JotunnModStub
                 return true;
             }
 
-            // The coroutine runs on the player component. The chest and key references are checked
+            // The coroutine runs on the plug-in. The player, chest and key references are checked
             // again after the wait.
-            player.StartCoroutine(UnlockChestRoutine(player, inventory, chestItem, keyItem));
+            _instance.StartCoroutine(UnlockChestRoutine(player, inventory, chestItem, keyItem));
             return true;
         }
 
@@ -1214,7 +1220,7 @@ namespace JotunnModStub
             int bonusLevels;
             // Falls back to 1 level when the id has no entry in BookLevelBonus.
             int bonus = BookLevelBonus.TryGetValue(id, out bonusLevels) ? bonusLevels : 1;
-            player.StartCoroutine(ReadBookRoutine(player, inventory, item, available, bonus));
+            _instance.StartCoroutine(ReadBookRoutine(player, inventory, item, available, bonus));
             return true;
         }
 
