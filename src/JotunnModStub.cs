@@ -490,14 +490,15 @@ namespace JotunnModStub
         }
 
         /// <summary>
-        /// Tries the shaders in order and takes the first one found. The colour multiplies the
-        /// texture, so white shows the texture unchanged. Point filtering and clamping are set on
-        /// the Texture2D object itself, so every other material that uses the same texture is
-        /// affected.
+        /// Tries the shaders in order and takes the first one found: Unlit/Texture for a texture,
+        /// else Unlit/Color, since Unlit/Texture has no colour property to take the tint. The colour
+        /// multiplies the texture, so white shows the texture unchanged. Point filtering and
+        /// clamping are set on the Texture2D object itself, so every other material that uses the
+        /// same texture is affected.
         /// </summary>
         private static Material CreatePureSolidMaterial(Color color, Texture2D mainTex = null)
         {
-            Shader shader = Shader.Find("Unlit/Texture") ?? Shader.Find("Legacy Shaders/Diffuse") ?? Shader.Find("Mobile/Diffuse");
+            Shader shader = Shader.Find(mainTex != null ? "Unlit/Texture" : "Unlit/Color") ?? Shader.Find("Legacy Shaders/Diffuse") ?? Shader.Find("Mobile/Diffuse");
             var mat = new Material(shader);
             mat.color = color;
             if (mainTex != null)

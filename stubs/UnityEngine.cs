@@ -383,6 +383,7 @@ namespace UnityEngine
         {
             { "Standard", new[] { "_Color", "_MainTex", "_EmissionColor" } },
             { "Unlit/Texture", new[] { "_MainTex" } },
+            { "Unlit/Color", new[] { "_Color" } },
             { "Unlit/Transparent", new[] { "_MainTex" } },
             { "Legacy Shaders/Diffuse", new[] { "_Color", "_MainTex" } },
             { "Mobile/Diffuse", new[] { "_MainTex" } },
