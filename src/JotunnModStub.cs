@@ -275,7 +275,7 @@ namespace JotunnModStub
         private void CreateItemsAndRecipes()
         {
             RegisterNjordMedallion();
-            RegisterBigGoldCoin();
+            RegisterBigGoldCoinUncraftRecipe();
             RegisterDepthAmulet();
             RegisterSunkenChestAndKey();
             RegisterBook("SkillBook_Haldor", "$item_skillbook_haldor", "$item_skillbook_haldor_desc", new RequirementConfig[]

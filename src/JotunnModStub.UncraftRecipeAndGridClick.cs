@@ -20,7 +20,7 @@ namespace JotunnModStub
         /// Registers the reverse recipe for the 8.2.0 medallion: one BigGoldCoin melts into 90 Coins
         /// at the Workbench.
         /// </summary>
-        private void RegisterBigGoldCoin()
+        private void RegisterBigGoldCoinUncraftRecipe()
         {
             RecipeConfig reverseRecipeConfig = new RecipeConfig
             {
