@@ -1336,7 +1336,7 @@ namespace JotunnModStub
                 if (_customGemSprite != null)
                 {
                     Transform iconTransform = base.transform.Find("res_icon");
-                    Component img = iconTransform != null ? (Component)iconTransform.GetComponent("Image") : null;
+                    Component img = iconTransform != null ? iconTransform.GetComponent("Image") : null;
                     if (img != null)
                     {
                         PropertyInfo spriteProp = AccessTools.Property(img.GetType(), "sprite");
@@ -1349,7 +1349,7 @@ namespace JotunnModStub
                 {
                     // Tries a TextMeshPro text first, then a legacy UI Text; if neither is found,
                     // the name is left unchanged.
-                    Component text = (Component)nameTransform.GetComponent("TMP_Text") ?? (Component)nameTransform.GetComponent("Text");
+                    Component text = nameTransform.GetComponent("TMP_Text") ?? nameTransform.GetComponent("Text");
                     if (text != null)
                     {
                         PropertyInfo textProp = AccessTools.Property(text.GetType(), "text");
@@ -1365,14 +1365,14 @@ namespace JotunnModStub
                     txtField?.SetValue(tooltip, Loc("$req_any_gem_tooltip"));
                 }
 
-                Inventory inv = ((Humanoid)Player.m_localPlayer).GetInventory();
+                Inventory inv = Player.m_localPlayer.GetInventory();
                 if (inv != null)
                 {
                     int anyGemCount = CountAllGems(inv);
                     Transform amtTransform = base.transform.Find("res_amount");
                     if (amtTransform != null)
                     {
-                        Component text = (Component)amtTransform.GetComponent("TMP_Text") ?? (Component)amtTransform.GetComponent("Text");
+                        Component text = amtTransform.GetComponent("TMP_Text") ?? amtTransform.GetComponent("Text");
                         if (text != null)
                         {
                             PropertyInfo textProp = AccessTools.Property(text.GetType(), "text");
@@ -1435,7 +1435,7 @@ namespace JotunnModStub
             public static bool Prefix(Player __instance, object[] __args, ref bool __result)
             {
                 if (__args == null || __args.Length == 0) return true;
-                Inventory inv = ((Humanoid)__instance).GetInventory();
+                Inventory inv = __instance.GetInventory();
                 if (inv == null)
                 {
                     __result = false;
@@ -1523,7 +1523,7 @@ namespace JotunnModStub
                 }
                 if (!hasCoins || !hasAmber) return true;
 
-                Inventory inv = ((Humanoid)__instance).GetInventory();
+                Inventory inv = __instance.GetInventory();
                 if (inv == null) return true;
 
                 GameObject coinsPrefab = ZNetScene.instance?.GetPrefab("Coins");
@@ -1643,7 +1643,7 @@ namespace JotunnModStub
             {
                 if (Player.m_localPlayer == null || item == null || grid == null) return true;
                 Inventory inv = grid.GetInventory();
-                if (inv == null || inv != ((Humanoid)Player.m_localPlayer).GetInventory()) return true;
+                if (inv == null || inv != Player.m_localPlayer.GetInventory()) return true;
                 if (HandleItemActivation(Player.m_localPlayer, inv, item)) return false;
                 return true;
             }
