@@ -6,11 +6,11 @@ using Xunit;
 
 namespace SkillBooks.Tests
 {
-    /// <summary>One short test for each job of JOBS.md, played as a user would through the host's commands.</summary>
+    /// <summary>One short test for each thing the plug-in does, played as a user would through the host's commands.</summary>
     public class JobTests : PlayTest
     {
         [Fact]
-        public void Job01_LoaderWakesThePluginAndEveryPatchApplies()
+        public void LoaderWakesThePluginAndEveryPatchApplies()
         {
             Assert.Contains("SkillBooks v8.2.0 loaded!", Startup);
             Assert.DoesNotContain("skipped", Startup);
@@ -19,7 +19,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job02_ItemsAreRegisteredOnceWithTheirModels()
+        public void ItemsAreRegisteredOnceWithTheirModels()
         {
             Assert.NotNull(PrefabManager.Instance.GetPrefab("BigGoldCoin").transform.Find("Coin3DModel"));
             Assert.NotNull(PrefabManager.Instance.GetPrefab("DepthAmulet").transform.Find("DepthAmulet3DModel"));
@@ -39,7 +39,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job03_MedallionFromCoinsAndAnyGem()
+        public void MedallionFromCoinsAndAnyGem()
         {
             Do("give Coins 100", "give Ruby");
             Assert.Contains("Crafted Medallion of Njord x1", Do("craft BigGoldCoin"));
@@ -48,7 +48,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job04_AmuletKeyAndBooksFromTheirRequirements()
+        public void AmuletKeyAndBooksFromTheirRequirements()
         {
             Do("give BigGoldCoin 25", "give Tin 10", "give Bronze 10", "give TrophyNeck", "give Chitin 40", "give SerpentScale 5",
                "give SurtlingCore 5", "give Feathers 15", "give AncientSeed 5");
@@ -63,7 +63,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job05_MedallionMeltsIntoNinetyCoins()
+        public void MedallionMeltsIntoNinetyCoins()
         {
             Do("give BigGoldCoin", "craft Recipe_UncraftBigGoldCoin");
             Assert.Equal(0, Count("BigGoldCoin"));
@@ -71,7 +71,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job06_ReadingABookRaisesASkillBelowOneHundredAfterTheWait()
+        public void ReadingABookRaisesASkillBelowOneHundredAfterTheWait()
         {
             foreach (string skill in new[] { "Axes", "Clubs", "Swords", "Blocking", "Pickaxes", "WoodCutting", "Fishing" })
                 Do($"setskill {skill} 100");
@@ -85,7 +85,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job07_ChestAndKeyUnlockIntoRewards()
+        public void ChestAndKeyUnlockIntoRewards()
         {
             Assert.Contains("You don't have a Sunken Chest", Do("give TreasureKey", "use TreasureKey"));
             Assert.Contains("Unlocking the runic lock...", Do("give SunkenChest 2", "rightclick SunkenChest"));
@@ -97,7 +97,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job08_AmuletDoublesTheChanceOfFishingUpAChest()
+        public void AmuletDoublesTheChanceOfFishingUpAChest()
         {
             Do("give DepthAmulet", "equip DepthAmulet");
             Random.InitState(SeedRollingBetween(0.03f, 0.06f));
@@ -112,7 +112,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job09_AmuletCutsOnlyFishingStamina()
+        public void AmuletCutsOnlyFishingStamina()
         {
             Do("give DepthAmulet", "equip DepthAmulet");
             Assert.Contains("stamina 92.5", Do("reel 10"));
@@ -120,7 +120,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job10_MedallionRecipeShowsAnyGemSlot()
+        public void MedallionRecipeShowsAnyGemSlot()
         {
             Do("recipe BigGoldCoin");
             Assert.Contains("slot 2: Gem 0/1 (red), icon other (16x16), tooltip \"Any Gem (Amber, Amber Pearl, Ruby, Silver Necklace)\"", Do("open"));
@@ -131,7 +131,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job11_RightClickOnTheOwnGridOnlyGoesToTheItemHandling()
+        public void RightClickOnTheOwnGridOnlyGoesToTheItemHandling()
         {
             Do("give SkillBook_Hildir");
             Assert.Contains("Studying...", Do("rightclick-grid 0 0"));
@@ -149,7 +149,7 @@ namespace SkillBooks.Tests
         }
 
         [Fact]
-        public void Job12_TextsFollowTheLanguage()
+        public void TextsFollowTheLanguage()
         {
             try
             {

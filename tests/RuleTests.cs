@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SkillBooks.Tests
 {
-    /// <summary>The rules the jobs rest on, grouped by part.</summary>
+    /// <summary>The rules the plug-in's features rest on, grouped by part.</summary>
     public class MedallionRules : PlayTest
     {
         [Fact]
